@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using PRIDALIN.JalviRel.ConfigManagerTools;
 
 namespace PRIDALIN.JalviRel
 {
@@ -163,6 +162,30 @@ namespace PRIDALIN.JalviRel
                     case e_commands.DBG_PRM_ADD:
                     case e_commands.DBG_PRM_DEL:
                     case e_commands.DBG_PRM_CLEAN:
+
+                    case e_commands.Convert:
+                    case e_commands.Upload:
+                    case e_commands.Upload_if_alive:
+                    case e_commands.Download_all:
+                    case e_commands.Download_settings:
+                    case e_commands.Download_firmware:
+                    case e_commands.Copy:
+                    case e_commands.Copy_SBS:
+                    case e_commands.Export:
+                    case e_commands.Compare:
+                    case e_commands.Import:
+                    case e_commands.DetectDevices:
+                    case e_commands.SetAddress:
+                    case e_commands.SetAddress_no_mac:
+                    case e_commands.MultiCommand:
+                    case e_commands.ProcessApp:
+                    case e_commands.ConvertSclToIcd:
+                    case e_commands.ExtractZip:
+                    case e_commands.CompressToZip:
+                    case e_commands.GetIedName:
+                    case e_commands.Test:
+                    case e_commands.SetServices:
+                    case e_commands.SetTransport:
                         task = tasks.Add(request, texts);
                         response = new Response(task.Key);
                         task.Start();

@@ -1,3 +1,5 @@
+using System;
+
 namespace PRIDALIN.JalviRel
 {
     public static class Constants
@@ -29,6 +31,11 @@ namespace PRIDALIN.JalviRel
         public static int log_address_ping_wait = 5000;
 
         public static bool log_to_file_enabled = false;
+
+        public static ushort config_manager_port = 7000;
+        public static TimeSpan task_timeout = TimeSpan.FromHours(1);
+        public static TimeSpan task_timeout_finished = TimeSpan.FromMinutes(10);
+        public static int task_check_period = 1000;
 
         public static string path_tmp = "tmp/";
         public static string path_firmwares = "../data/firmwares/";

@@ -195,7 +195,7 @@ namespace PRIDALIN.JalviRel
                 else if (card_name == "TK860")
                     card = e_cards.TK860;
                 else if (card_name == "TK885-1")
-                    card = e_cards.TK885x1;
+                    card = e_cards.TK8851;
 
             }
             catch

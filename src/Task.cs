@@ -104,7 +104,7 @@ namespace PRIDALIN.JalviRel
                         byte[] b = new byte[11];
                         Array.Copy(response, b, b.Length);
                         string str = Encoding.ASCII.GetString(b);
-                        result = str == Constants.message_nboot_TK400;
+                        result = str == Constants.message_nboot_TK400.Substring(0, b.Length);
                     }
                     return result;
                 }
@@ -2508,7 +2508,7 @@ namespace PRIDALIN.JalviRel
                             file_names[i / 2].destination = this.parameters[i].Replace("ftp:/", "");
                             if (file_names[i / 2].destination == "*")
                             {
-                                if (this.parameters[i - 1].Contains("[Ii][Cc][Dd]")) data_type = e_data_type.Icd; else data_type = e_data_type.NONE;
+                                if (Regex.IsMatch(this.parameters[i - 1], "[Ii][Cc][Dd]")) data_type = e_data_type.Icd; else data_type = e_data_type.NONE;
                                 file_names[i / 2].destination = GetFileName(data_type);
                             }
                         }
@@ -3940,10 +3940,10 @@ namespace PRIDALIN.JalviRel
                 }
                 if (send_count == 0) throw new ApplicationException(Texts[528].Value);
 
-                ((Device8xx)tasks.Devices[mac]).service_www = this.service_www ? Device8xx.e_param_state.Enabled : Device8xx.e_param_state.Disabled;
-                ((Device8xx)tasks.Devices[mac]).service_ssh = this.service_ssh ? Device8xx.e_param_state.Enabled : Device8xx.e_param_state.Disabled;
-                ((Device8xx)tasks.Devices[mac]).unlock_uboot = this.unlock_uboot ? Device8xx.e_param_state.Enabled : Device8xx.e_param_state.Disabled;
-                ((Device8xx)tasks.Devices[mac]).unlock_console = this.unlock_console ? Device8xx.e_param_state.Enabled : Device8xx.e_param_state.Disabled;
+                ((Device8xx)tasks.Devices[mac]).service_www = this.service_www ? Device8xx.e_param_state.on : Device8xx.e_param_state.off;
+                ((Device8xx)tasks.Devices[mac]).service_ssh = this.service_ssh ? Device8xx.e_param_state.on : Device8xx.e_param_state.off;
+                ((Device8xx)tasks.Devices[mac]).unlock_uboot = this.unlock_uboot ? Device8xx.e_param_state.on : Device8xx.e_param_state.off;
+                ((Device8xx)tasks.Devices[mac]).unlock_console = this.unlock_console ? Device8xx.e_param_state.on : Device8xx.e_param_state.off;
 
                 inner_status = e_process_status.Completed;
             }
@@ -4047,7 +4047,7 @@ namespace PRIDALIN.JalviRel
                 }
                 if (send_count == 0) throw new ApplicationException(Texts[534].Value);
 
-                ((Device8xx)tasks.Devices[mac]).transport_http = this.transport_http ? Device8xx.e_param_state.Enabled : Device8xx.e_param_state.Disabled;
+                ((Device8xx)tasks.Devices[mac]).transport_http = this.transport_http ? Device8xx.e_param_state.on : Device8xx.e_param_state.off;
 
                 inner_status = e_process_status.Completed;
             }

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Collections.Generic;
 using C1.C1Zip;
-using PRIDALIN.JalviRel.ConfigManagerTools;
 
 namespace PRIDALIN.JalviRel
 {
@@ -46,7 +45,7 @@ namespace PRIDALIN.JalviRel
             this.manager = manager;
             this.log = _log;
             timer = new Timer(TimerCheck);
-            timer.Change(-1, -1);
+            timer.Change(Constants.task_check_period, -1);
         }
 
         private void TimerCheck(object parameters)
@@ -54,12 +53,12 @@ namespace PRIDALIN.JalviRel
             //выходим, если происходит очистка параметра
             if (disposing) return;
 
-            for (uint i = 0; i < Count; i++)
+            foreach (Task task in new List<Task>(this.Values))
             {
-                if (this[i].TimeSpanFinished > Constants.task_timeout_finished)
-                    this[i].Dispose();
-                if (this[i].TimeSpanCreated > Constants.task_timeout)
-                    this[i].Dispose();
+                if (task.TimeSpanFinished > Constants.task_timeout_finished)
+                    task.Dispose();
+                if (task.TimeSpanCreated > Constants.task_timeout)
+                    task.Dispose();
             }
 
             timer.Change(Constants.task_check_period, -1);
@@ -73,11 +72,11 @@ namespace PRIDALIN.JalviRel
             if (!disposing)
             {
                 disposing = true;
-                for (uint i = 0; i < this.Count; i++)
+                foreach (Task task in new List<Task>(this.Values))
                 {
                     try
                     {
-                        this[0].Dispose();
+                        task.Dispose();
                     }
                     catch
                     {
