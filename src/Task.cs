@@ -442,7 +442,7 @@ namespace PRIDALIN.JalviRel
         private Log log;
 
         public string file_name_1 = null;
-        public string file_name_2 = null;
+        public string file_name_2 = "";
 
         #endregion
 

@@ -7,9 +7,16 @@
 # "ip netns exec cm-pc ...".
 set -e
 cd "$(dirname "$0")"
+down() {
+    [ -f device/standin.pid ] && kill "$(cat device/standin.pid)" 2>/dev/null || true
+    rm -f device/standin.pid
+    ip netns del cm-pc 2>/dev/null || true
+    ip netns del cm-dev 2>/dev/null || true
+    return 0
+}
 case "$1" in
 up)
-    "$0" down 2>/dev/null || true
+    down
     dotnet build device/DeviceStandIn.csproj -c Release -o device/bin/out >/dev/null
     ip netns add cm-pc
     ip netns add cm-dev
@@ -31,9 +38,6 @@ up)
     sleep 2
     ;;
 down)
-    [ -f device/standin.pid ] && kill "$(cat device/standin.pid)" 2>/dev/null || true
-    rm -f device/standin.pid
-    ip netns del cm-pc 2>/dev/null || true
-    ip netns del cm-dev 2>/dev/null || true
+    down
     ;;
 esac
