@@ -84,12 +84,23 @@ namespace PRIDALIN.JalviRel
             for (int i = 0; i < System.Math.Max(children_1.Count, children_2.Count); i++)
             {
                 if (i >= children_2.Count)
-                    this.differences.Add(path + "/" + children_1[i].Name + "[" + (i + 1) + "]: element / (none)");
+                    this.differences.Add(path + Step(children_1, i) + ": element / (none)");
                 else if (i >= children_1.Count)
-                    this.differences.Add(path + "/" + children_2[i].Name + "[" + (i + 1) + "]: (none) / element");
+                    this.differences.Add(path + Step(children_2, i) + ": (none) / element");
                 else
-                    this.CompareElements(children_1[i], children_2[i], path + "/" + children_1[i].Name + "[" + (i + 1) + "]");
+                    this.CompareElements(children_1[i], children_2[i], path + Step(children_1, i));
             }
+        }
+
+        /// <summary>
+        /// The path step of the child at index: its name and its number among the children of that name
+        /// </summary>
+        private static string Step(List<XmlElement> children, int index)
+        {
+            int number = 0;
+            for (int i = 0; i <= index; i++)
+                if (children[i].Name == children[index].Name) number++;
+            return "/" + children[index].Name + "[" + number + "]";
         }
 
         /// <summary>
