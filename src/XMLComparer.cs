@@ -92,16 +92,7 @@ namespace PRIDALIN.JalviRel
             }
         }
 
-        /// <summary>
-        /// The path step of the child at index: its name and its number among the children of that name
-        /// </summary>
-        private static string Step(List<XmlElement> children, int index)
-        {
-            int number = 0;
-            for (int i = 0; i <= index; i++)
-                if (children[i].Name == children[index].Name) number++;
-            return "/" + children[index].Name + "[" + number + "]";
-        }
+        #endregion private_methods
 
         /// <summary>
         /// The child elements of an element, in order
@@ -114,7 +105,17 @@ namespace PRIDALIN.JalviRel
             return result;
         }
 
-        #endregion private_methods
+        /// <summary>
+        /// The path step of the child at index: its name and its number among the children of that name
+        /// </summary>
+        public static string Step(List<XmlElement> children, int index)
+        {
+            int number = 0;
+            for (int i = 0; i <= index; i++)
+                if (children[i].Name == children[index].Name) number++;
+            return "/" + children[index].Name + "[" + number + "]";
+        }
+
         #endregion methods
     }
 }

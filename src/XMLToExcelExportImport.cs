@@ -174,12 +174,9 @@ namespace PRIDALIN.JalviRel
             foreach (XmlAttribute attribute in element.Attributes)
                 this.SetRow(sheet, row++, path, attribute.Name, attribute.Value);
 
-            Dictionary<string, int> counts = new Dictionary<string, int>();
-            foreach (XmlElement child in XMLComparer.Children(element))
-            {
-                counts[child.Name] = counts.ContainsKey(child.Name) ? counts[child.Name] + 1 : 1;
-                this.ExportElement(sheet, child, path + "/" + child.Name + "[" + counts[child.Name] + "]", ref row);
-            }
+            List<XmlElement> children = XMLComparer.Children(element);
+            for (int i = 0; i < children.Count; i++)
+                this.ExportElement(sheet, children[i], path + XMLComparer.Step(children, i), ref row);
         }
 
         private void SetRow(IXLWorksheet sheet, int row, params string[] values)

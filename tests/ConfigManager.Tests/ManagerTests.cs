@@ -92,6 +92,7 @@ namespace ConfigManager.Tests
             {
                 try
                 {
+                    session.Send("command=REMOVE&id=" + session.Ask("command=Test")["id"]);
                     session.Run("command=GetIedName&file_name=/data/settings/none.icd");
                     Assert.Equal("1", session.Ask("command=LIST")["count"]);
                     Constants.task_timeout_finished = TimeSpan.FromMilliseconds(200);
@@ -146,6 +147,13 @@ namespace ConfigManager.Tests
             Assert.Equal(e_adress_bonding.NONE, request.AddressBonding);
             Assert.Equal("", request.FileName);
             Assert.Empty(request.Parameters);
+        }
+
+        [Fact]
+        public void ATK885x1CardReadsAsTheTK8851OfTheRequests()
+        {
+            Device8xx device = new Device8xx(new string[] { "RAMDISK_DEVICE: TK885-1", "IFACE_USED: IFACE0", "IFACE0_HWADDR: 02:00:00:00:85:11" });
+            Assert.Equal(new Request("card=TK885-1").Card, device.card);
         }
 
         [Fact]

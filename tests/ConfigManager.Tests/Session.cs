@@ -104,7 +104,7 @@ namespace ConfigManager.Tests
             while (true)
             {
                 Dictionary<string, string> status = this.Ask("command=STATUS&id=" + reply["id"]);
-                if (status["task_status"] == "Finished") return status;
+                if (status.ContainsKey("task_status") && status["task_status"] == "Finished") return status;
                 Assert.True(DateTime.Now < end, "task still running: " + line);
                 Thread.Sleep(200);
             }
