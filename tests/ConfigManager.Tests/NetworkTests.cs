@@ -203,6 +203,7 @@ namespace ConfigManager.Tests
         public void CopySbsSendsTheFilesOverFtpAndSetsTheAddressBack()
         {
             string files = Session.DeviceFiles();
+            Directory.CreateDirectory(Path.Combine(files, "etc"));
             using (Session session = new Session())
             {
                 string text = "<settings e=\"" + random.Next() + "\"/>";
