@@ -75,7 +75,7 @@ namespace PRIDALIN.JalviRel
             }
             catch (Exception ex)
             {
-                this.SetError(task, ex);
+                this.SetError(task, ex, MethodInfo.GetCurrentMethod().Name);
             }
         }
 
@@ -107,7 +107,7 @@ namespace PRIDALIN.JalviRel
             }
             catch (Exception ex)
             {
-                this.SetError(task, ex);
+                this.SetError(task, ex, MethodInfo.GetCurrentMethod().Name);
             }
         }
 
@@ -143,7 +143,7 @@ namespace PRIDALIN.JalviRel
             }
             catch (Exception ex)
             {
-                this.SetError(task, ex);
+                this.SetError(task, ex, MethodInfo.GetCurrentMethod().Name);
             }
         }
 
@@ -295,9 +295,9 @@ namespace PRIDALIN.JalviRel
                 this.StatusChanged(task, event_args);
         }
 
-        private void SetError(Task task, Exception ex)
+        private void SetError(Task task, Exception ex, string method)
         {
-            this.log.Write(MethodInfo.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Error);
+            this.log.Write(method + " >> " + ex.Message, Log.eCategory.Error);
             this.SetStatus(task, new TaskStatusEventArgs(e_process_status.ErrorExecuted, ex.Message, 0));
         }
 

@@ -82,7 +82,7 @@ namespace PRIDALIN.JalviRel
             }
             catch (Exception ex)
             {
-                this.SetError(ex);
+                this.SetError(ex, MethodInfo.GetCurrentMethod().Name);
                 return false;
             }
         }
@@ -111,7 +111,7 @@ namespace PRIDALIN.JalviRel
             }
             catch (Exception ex)
             {
-                this.SetError(ex);
+                this.SetError(ex, MethodInfo.GetCurrentMethod().Name);
                 throw;
             }
         }
@@ -149,7 +149,7 @@ namespace PRIDALIN.JalviRel
             }
             catch (Exception ex)
             {
-                this.SetError(ex);
+                this.SetError(ex, MethodInfo.GetCurrentMethod().Name);
                 throw;
             }
         }
@@ -221,9 +221,9 @@ namespace PRIDALIN.JalviRel
                 this.StatusChanged(this.task, event_args);
         }
 
-        private void SetError(Exception ex)
+        private void SetError(Exception ex, string method)
         {
-            this.log.Write(MethodInfo.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Error);
+            this.log.Write(method + " >> " + ex.Message, Log.eCategory.Error);
             this.SetStatus(new TaskStatusEventArgs(e_process_status.ErrorExecuted, ex.Message, 0));
         }
 
