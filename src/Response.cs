@@ -48,13 +48,13 @@ namespace PRIDALIN.JalviRel
         #region properties
 
         /// <summary>
-        /// The reply line
+        /// The reply line; a line break inside the message (an error text, say) is written as a space
         /// </summary>
         public string Message
         {
             get
             {
-                return this.message + "\n";
+                return this.message.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ') + "\n";
             }
         }
 

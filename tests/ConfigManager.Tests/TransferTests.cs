@@ -63,6 +63,9 @@ namespace ConfigManager.Tests
                 Dictionary<string, string> status = session.Run("command=Upload&" + tk885 + "&user=guest&password=x");
                 Assert.Equal("ErrorExecuted", status["process_status"]);
                 Assert.Contains("530", status["process_description"]);
+                Assert.Equal("100", status["progress"]);
+                // the error text's line break did not split the reply: the next request gets its own
+                Assert.Equal("STATUS", session.Ask("command=STATUS&id=" + status["id"])["command"]);
             }
         }
 
