@@ -73,10 +73,15 @@ namespace PRIDALIN.JalviRel
             
             // Each thread is removed before it is aborted, so the loop always takes the current
             // first entry and comes to an end.
-            while (socket_threads.Count > 0)
+            while (true)
             {
-                Thread thread = socket_threads[0];
-                socket_threads.Remove(thread);
+                Thread thread;
+                lock (socket_threads)
+                {
+                    if (socket_threads.Count == 0) break;
+                    thread = socket_threads[0];
+                    socket_threads.Remove(thread);
+                }
                 thread.Abort();
             }
         }
@@ -124,7 +129,7 @@ namespace PRIDALIN.JalviRel
             Thread thread = new Thread(ProcessSocket);
 
             SocketThreadParameters parameters = new SocketThreadParameters(socket_threads, thread, socket);
-            socket_threads.Add(thread);
+            lock (socket_threads) socket_threads.Add(thread);
 
             thread.Start(parameters);
         }
@@ -181,9 +186,11 @@ namespace PRIDALIN.JalviRel
                                 break;
                             }
                         }
-                        catch (Exception)
+                        catch (SocketException ex)
                         {
-
+                            // Only the receive timeout is ignored (TimedOut, or WouldBlock under Mono);
+                            // any other error ends the connection in the outer catch.
+                            if (ex.SocketErrorCode != SocketError.TimedOut && ex.SocketErrorCode != SocketError.WouldBlock) throw;
                         }
                     }
 
@@ -205,11 +212,13 @@ namespace PRIDALIN.JalviRel
             }
             catch (Exception)
             {
+                // The socket is closed after a failed send, a broken receive or an abort by Stop.
+                if (socket != null) socket.Close();
             }
             
             // The thread takes itself out of the shared list on every exit path, because all
             // exceptions are caught above.
-            prms.SocketThreads.Remove(prms.Thread);
+            lock (prms.SocketThreads) prms.SocketThreads.Remove(prms.Thread);
         }
         
         /// <summary>

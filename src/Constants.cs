@@ -54,7 +54,7 @@ namespace PRIDALIN.JalviRel
         public static string file_ext_firmware = ".fw";
         public static string file_ext_settings = ".xml";
         public static string file_ext_icd = ".icd";
-        public static string file_ext_settings_ini = ";ini";
+        public static string file_ext_settings_ini = ".ini";
         public static string file_name_cp_firmware = "firmware";
         public static string file_name_cp_settings = "settings";
         public static string file_ext_cp_firmware = ".fw";

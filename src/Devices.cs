@@ -102,6 +102,7 @@ namespace PRIDALIN.JalviRel
 					// a timeout or any non-success status counts the address as free. This assumes
 					// no answer means no host, so a device that ignores ping is taken as free.
 					reply = ping.Send( search_addr, 100, bytes, options );
+					ping.Dispose();
 					if ( reply.Status != IPStatus.Success ) {
 						m.free_address_ip =  search_addr;
 						break;

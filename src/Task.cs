@@ -216,10 +216,11 @@ namespace PRIDALIN.JalviRel
                 psi.RedirectStandardOutput = true;
                 process = Process.Start(psi);
                 StreamReader output = process.StandardOutput;
+                System.Threading.Tasks.Task<string> reading = output.ReadToEndAsync();
                 if (Timeout == 0) process.WaitForExit(); else process.WaitForExit(Timeout);
                 if (process.HasExited)
                 {
-                    string str = output.ReadToEnd();
+                    string str = reading.Result;
                     arps = str;
                 }
                 else arps = "";
@@ -775,6 +776,7 @@ namespace PRIDALIN.JalviRel
                     }
                     catch (Exception ex)
                     {
+                        throw;
                     }
                 }
 
@@ -915,6 +917,7 @@ namespace PRIDALIN.JalviRel
                         zip.Entries.Extract(zip.Entries[i].FileName, Path.Combine(path_file_copy_to, this.file_name_2));
                     }
                 }
+                zip.Close();
                 this.modify_icd(Path.Combine(path_file_copy_to, this.file_name_2), Path.Combine(path_file_copy_to, this.file_name_1));
                 this.modify_xml(Path.Combine(path_file_copy_to, this.file_name_2), Path.Combine(path_file_copy_to, this.file_name_1));
                 if (this.file_name_1.Substring(0, this.file_name_1.LastIndexOf('.')).ToLower() != icd_fn.ToLower()) File.Copy(Path.Combine(path_file_copy_to, this.file_name_1), Path.Combine(path_file_copy_to, icd_fn + ".xml"), true);
@@ -1275,6 +1278,7 @@ namespace PRIDALIN.JalviRel
             catch (Exception ex)
             {
                 log.Write(MethodInfo.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Error);
+                throw;
             }
 
             return result;
@@ -1321,6 +1325,7 @@ namespace PRIDALIN.JalviRel
             catch (Exception ex)
             {
                 log.Write(MethodInfo.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Error);
+                throw;
             }
         }
 
@@ -1882,8 +1887,8 @@ namespace PRIDALIN.JalviRel
 
                                 if (IPAddress.TryParse(address, out ip))
                                 {
-
-                                    cp = new CommParametersEthernet(this.card, 
+                                    if (interface_infos == null) cp = new CommParametersEthernet(this.card, Constants.path_debug_correction + file_name_1, this.file_name_2, IPAddress.Any, ip, socket_port);
+                                    else cp = new CommParametersEthernet(this.card, 
                                         Constants.path_debug_correction + file_name_1, 
                                         this.file_name_2,
                                         interface_infos[0].Ip, interface_infos[1].mac, interface_infos[1].Ip, interface_infos[1].Mask, interface_infos[1].Ip, 
@@ -2151,7 +2156,8 @@ namespace PRIDALIN.JalviRel
                                 }
                                 if (IPAddress.TryParse(address, out ip))
                                 {
-                                    cp = new CommParametersEthernet(this.card, Constants.path_debug_correction + file_name_1, file_name_2, interface_infos[0].Ip, interface_infos[1].mac, interface_infos[1].Ip, interface_infos[1].Mask, interface_infos[1].Ip, socket_port, false);
+                                    if (interface_infos == null) cp = new CommParametersEthernet(this.card, Constants.path_debug_correction + file_name_1, file_name_2, IPAddress.Any, ip, socket_port);
+                                    else cp = new CommParametersEthernet(this.card, Constants.path_debug_correction + file_name_1, file_name_2, interface_infos[0].Ip, interface_infos[1].mac, interface_infos[1].Ip, interface_infos[1].Mask, interface_infos[1].Ip, socket_port, false);
                                 }
                                 else
                                 {
@@ -2262,11 +2268,9 @@ namespace PRIDALIN.JalviRel
                 else sRemoteFilename = '/' + sRemoteFilename.Remove(0, 1);
 
 
-                ServicePointManager.ServerCertificateValidationCallback +=
-                    new RemoteCertificateValidationCallback(ValidateServerCertificate);
-
                 request = (HttpWebRequest)WebRequest.Create(
                     transport_protocol.ToString() + "://" + sHTTPAddress + sRemoteFilename);
+                request.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
                 #region Basic Authentication
                 request.Credentials = new NetworkCredential(sUsername, sPassword);
                 #endregion                          
@@ -2524,7 +2528,7 @@ namespace PRIDALIN.JalviRel
                         throw new ApplicationException(Texts[510].Value);
                     }
 
-                    if (!tasks.Devices.ContainsKey(mac)) if (mac == null) { SetInnerStatus(e_process_status.ErrorExecuted, Texts[510].Value); throw new ApplicationException(Texts[510].Value); }
+                    if (!tasks.Devices.ContainsKey(mac)) { SetInnerStatus(e_process_status.ErrorExecuted, Texts[510].Value); throw new ApplicationException(Texts[510].Value); }
                     if (tasks.Devices[mac].free_address_ip == null) { SetInnerStatus(e_process_status.ErrorExecuted, Texts[525].Value); throw new ApplicationException(Texts[525].Value); }
 
                     if (!from_device && multicommand == "")
@@ -2785,6 +2789,7 @@ namespace PRIDALIN.JalviRel
                         SetInnerStatus(e_process_status.ErrorExecuted, Texts[510].Value);
                         throw new ApplicationException(Texts[510].Value);
                     }
+                    if (!tasks.Devices.ContainsKey(mac)) { SetInnerStatus(e_process_status.ErrorExecuted, Texts[510].Value); throw new ApplicationException(Texts[510].Value); }
                     if (tasks.Devices[mac].free_address_ip == null)
                     {
                         SetInnerStatus(e_process_status.ErrorExecuted, Texts[525].Value);
@@ -3301,7 +3306,7 @@ namespace PRIDALIN.JalviRel
                 tasks.Devices.IsDetecting = false;
                 tasks.Devices.Mre.Set();
 
-                if (ips != null) { ips.Clear(); ips = null; }
+                if (ips != null) { ips.SocketsClose(); ips.Clear(); ips = null; }
             }
         }
 
@@ -3364,6 +3369,7 @@ namespace PRIDALIN.JalviRel
             string str_param = "";
             int timeout = 1000;
             int iterator = 10;
+            bool answered = false;
 
             System.Net.Sockets.Socket socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             System.Net.IPEndPoint ep_remote = new IPEndPoint(IPAddress.Broadcast, 12000);
@@ -3422,6 +3428,7 @@ namespace PRIDALIN.JalviRel
                             if (!mp.ContainsKey(key) || !((mp[key].value == "" ? "0.0.0.0" : mp[key].value) == ip.ToString())) return false;
                             key = iface + "_MASK";
                             if (!mp.ContainsKey(key) || !((mp[key].value == "" ? "0.0.0.0" : mp[key].value) == mask.ToString())) return false;
+                            answered = true;
                             break;
                         }
                     }
@@ -3435,7 +3442,7 @@ namespace PRIDALIN.JalviRel
                     IP.RemoveARPRecord(ip);
             }
 
-            return true; 
+            return answered; 
         }
 
         /// <summary>
@@ -3503,7 +3510,7 @@ namespace PRIDALIN.JalviRel
 
                 if (!net_changed) if (((Device8xx)tasks.Devices[mac]).address_mac_1 != null) if (!((Device8xx)tasks.Devices[mac]).address_ip_1.Equals(IPAddress.Parse(address_ip_1))) net_changed = true;
                 if (!net_changed) if (((Device8xx)tasks.Devices[mac]).address_mac_1 != null) if (!((Device8xx)tasks.Devices[mac]).address_mask_1.Equals(IPAddress.Parse(address_mask_1))) net_changed = true;
-                if (!net_changed) if (((Device8xx)tasks.Devices[mac]).address_mac_1 != null) if (!((Device8xx)tasks.Devices[mac]).address_gate.Equals(IPAddress.Parse(address_gate_1))) net_changed = true;
+                if (!net_changed) if (((Device8xx)tasks.Devices[mac]).address_mac_1 != null) if (!((Device8xx)tasks.Devices[mac]).address_gate_1.Equals(IPAddress.Parse(address_gate_1))) net_changed = true;
 
 
                 b_mac = mac0.GetAddressBytes();
@@ -4083,7 +4090,7 @@ namespace PRIDALIN.JalviRel
             task.Step += event_args.StepDifference;
         }
 
-        public string MessageStatusDvl(byte index)
+        public string MessageStatusDvl(int index)
         {
             string str = index.ToString();
             string message = "&id_" + str + "=" + key.ToString();

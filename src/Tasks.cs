@@ -130,7 +130,7 @@ namespace PRIDALIN.JalviRel
             get
             {
                 string result = "count=" + this.Count;
-                byte i = 0;
+                int i = 0;
                 foreach (KeyValuePair<uint, Task> kvp in this)
                 {
                     result += kvp.Value.MessageStatusDvl(i);

@@ -59,6 +59,10 @@ namespace ConfigManager.Tests
                     Assert.NotNull(zip.GetEntry("new.xml"));
                     Assert.Contains("NEW1", new StreamReader(zip.GetEntry("new.icd").Open()).ReadToEnd());
                 }
+                // settings that cannot be read end in an error, and no file is written under an empty name
+                File.WriteAllText(session.Path_("data/settings/s.xml"), "<settings>");
+                Assert.Equal("ErrorExecuted", session.Run("command=CompressToZip&parameter_0=/data/settings/s.xml&parameter_1=/data/settings/m.icd")["process_status"]);
+                Assert.False(File.Exists(session.Path_("data/settings/.xml")));
             }
         }
 
@@ -78,6 +82,8 @@ namespace ConfigManager.Tests
                 Assert.Equal("pack.icd", status["icd_file_name"]);
                 Assert.Contains("icd_file_name=\"pack.icd\" ied_name=\"NEW1\"", File.ReadAllText(session.Path_("data/settings/pack.xml")));
                 Assert.Contains("<IED name=\"NEW1\"", File.ReadAllText(session.Path_("data/settings/pack.icd")));
+                // the zip is closed again: it can be written over
+                File.WriteAllText(session.Path_("data/settings/pack.zip"), "");
             }
         }
 
@@ -131,6 +137,12 @@ namespace ConfigManager.Tests
                 Assert.Equal("Completed", status["process_status"]);
                 Assert.Equal("a b c", File.ReadAllText(session.Path_("args.txt")).Trim());
                 Assert.Equal(7, Convert.ToInt32(Registry.CurrentUser.OpenSubKey("Software\\ConfigManagerTests").GetValue("level")));
+                // a value that cannot be written ends the task before the program runs
+                File.Delete(session.Path_("args.txt"));
+                status = session.Run("command=ProcessApp&process_file_name=" + Uri.EscapeDataString(script)
+                    + "&write_reg_0=" + Uri.EscapeDataString("HKEY_CURRENT_USER\\Software\\ConfigManagerTests\\level=dword:x"));
+                Assert.Equal("ErrorExecuted", status["process_status"]);
+                Assert.False(File.Exists(session.Path_("args.txt")));
             }
         }
     }

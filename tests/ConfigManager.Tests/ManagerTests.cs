@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Sockets;
 using System.Threading;
 using PRIDALIN.JalviRel;
 using Xunit;
@@ -103,6 +104,24 @@ namespace ConfigManager.Tests
                 {
                     Constants.task_timeout_finished = timeout;
                 }
+            }
+        }
+
+        [Fact]
+        public void ClientsThatResetBeforeTheirReplyLeaveNoSocketOpen()
+        {
+            using (Session session = new Session())
+            {
+                int open = Directory.GetFileSystemEntries("/proc/self/fd").Length;
+                for (int i = 0; i < 20; i++)
+                {
+                    TcpClient client = new TcpClient("127.0.0.1", Constants.config_manager_port);
+                    client.LingerState = new LingerOption(true, 0);
+                    client.GetStream().Write(new byte[] { (byte)'\n' }, 0, 1);
+                    client.Close();
+                }
+                Thread.Sleep(1000);
+                Assert.True(Directory.GetFileSystemEntries("/proc/self/fd").Length < open + 10);
             }
         }
 

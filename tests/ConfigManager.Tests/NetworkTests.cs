@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using Xunit;
 
 namespace ConfigManager.Tests
@@ -67,14 +68,17 @@ namespace ConfigManager.Tests
             {
                 Detect(session, "TK885");
                 string ip_1 = "192.0.2." + random.Next(2, 250);
-                Dictionary<string, string> status = session.Run("command=SetAddress&address_mac=" + mac + "&address_mac_0=" + mac + "&address_mac_1=020000008502"
+                string set = "command=SetAddress&address_mac=" + mac + "&address_mac_0=" + mac + "&address_mac_1=020000008502"
                     + "&address_ip_0=198.51.100.140&address_mask_0=255.255.255.0&address_gate_0=198.51.100.1&address_gate=198.51.100.1"
-                    + "&address_ip_1=" + ip_1 + "&address_mask_1=255.255.255.0&address_gate_1=192.0.2.1&host_name=card885");
+                    + "&address_ip_1=" + ip_1 + "&address_mask_1=255.255.255.0&address_gate_1=192.0.2.1&host_name=card885";
+                Dictionary<string, string> status = session.Run(set);
                 Assert.Equal("Completed", status["process_status"]);
 
                 status = Detect(session, "TK885");
                 Assert.Equal("198.51.100.140", status["addr_ip_eth0_0"]);
                 Assert.Equal(ip_1, status["addr_ip_eth1_0"]);
+                // the same addresses again: nothing changed, so no reboot and no wait of param_int
+                Assert.Equal("Completed", session.Run(set + "&param_int=60000", 30)["process_status"]);
             }
         }
 
@@ -165,6 +169,9 @@ namespace ConfigManager.Tests
                 Assert.Equal("../data/settings/named.xml", status["file_name1"]);
                 Assert.Equal("<SCL/>", File.ReadAllText(session.Path_("data/settings/settings0001.icd")));
                 Assert.Equal("<settings/>", File.ReadAllText(session.Path_("data/settings/named.xml")));
+                // over https the certificate check is the request's own, not the whole program's
+                session.Run(copy.Replace("=http", "=https") + "&user=admin&password=secret&parameter_0=ftp://etc/settings.xml&parameter_1=../data/settings/named.xml");
+                Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
             }
         }
 
@@ -191,8 +198,11 @@ namespace ConfigManager.Tests
             using (Session session = new Session())
             {
                 File.WriteAllText(session.Path_("data/settings/up.xml"), "<settings/>");
+                // a card that detection has not found
+                Dictionary<string, string> status = session.Run(copy + "&parameter_0=../data/settings/up.xml&parameter_1=ftp://etc/other.xml");
+                Assert.Equal("The device address is not valid", status["process_description"]);
                 Detect(session, "TK885");
-                Dictionary<string, string> status = session.Run(copy.Replace("card=TK885", "card=TK601L") + "&user=admin&password=secret"
+                status = session.Run(copy.Replace("card=TK885", "card=TK601L") + "&user=admin&password=secret"
                     + "&parameter_0=../data/settings/up.xml&parameter_1=ftp://etc/other.xml");
                 Assert.Equal("ErrorExecuted", status["process_status"]);
                 Assert.Equal("The device is a card of another type", status["process_description"]);

@@ -92,6 +92,9 @@ namespace ConfigManager.Tests
                 Assert.Equal("Completed", status["process_status"]);
                 Assert.Equal("198.51.100.130", status["hint_address_remote"]);
                 Assert.Equal("firmware of the TK400", File.ReadAllText(session.Path_("data/firmwares/firmware0001.fw")));
+                // a card given by its address
+                Assert.Equal("Completed", session.Run("command=Upload&card=TK400&address=198.51.100.130")["process_status"]);
+                Assert.Equal("firmware of the TK400", File.ReadAllText(session.Path_("data/firmwares/firmware0002.fw")));
             }
         }
 
@@ -148,6 +151,11 @@ namespace ConfigManager.Tests
                 Assert.Equal("Completed", status["process_status"]);
                 Assert.Equal(":00000001FF", File.ReadAllText(Path.Combine(files, "firmware")));
                 Assert.Equal("<settings c=\"4\"/>", File.ReadAllText(Path.Combine(files, "settings")));
+                // a card given by its address
+                File.WriteAllText(session.Path_("data/settings/s.xml"), "<settings c=\"5\"/>");
+                status = session.Run("command=Download_all&card=TK400&protocol=iec104&address=198.51.100.130&file_name=../data/settings/s.xml");
+                Assert.Equal("Completed", status["process_status"]);
+                Assert.Equal("<settings c=\"5\"/>", File.ReadAllText(Path.Combine(files, "settings")));
             }
         }
 
