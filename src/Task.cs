@@ -3372,7 +3372,7 @@ namespace PRIDALIN.JalviRel
             bool answered = false;
 
             System.Net.Sockets.Socket socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            System.Net.IPEndPoint ep_remote = new IPEndPoint(IPAddress.Broadcast, 12000);
+            System.Net.IPEndPoint ep_remote = new IPEndPoint(IPAddress.Broadcast, Constants.nboot_remote_port);
 
             System.Random rnd = new System.Random();
             try
@@ -3472,7 +3472,7 @@ namespace PRIDALIN.JalviRel
 
 
             System.Net.Sockets.Socket socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            System.Net.IPEndPoint ep_remote = new IPEndPoint(IPAddress.Broadcast, 12000);
+            System.Net.IPEndPoint ep_remote = new IPEndPoint(IPAddress.Broadcast, Constants.nboot_remote_port);
             byte[] b = new byte[10000];
             byte[] b_mac = null;
             byte[] b_send = null;
@@ -3716,7 +3716,7 @@ namespace PRIDALIN.JalviRel
 
 
             System.Net.Sockets.Socket socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            System.Net.IPEndPoint ep_remote = new IPEndPoint(IPAddress.Broadcast, 12000);
+            System.Net.IPEndPoint ep_remote = new IPEndPoint(IPAddress.Broadcast, Constants.nboot_remote_port);
             byte[] b = new byte[10000];
             byte[] b_mac = null;
             byte[] b_send = null;
@@ -3869,7 +3869,7 @@ namespace PRIDALIN.JalviRel
 
 
             System.Net.Sockets.Socket socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            System.Net.IPEndPoint ep_remote = new IPEndPoint(IPAddress.Broadcast, 12000);
+            System.Net.IPEndPoint ep_remote = new IPEndPoint(IPAddress.Broadcast, Constants.nboot_remote_port);
             byte[] b = new byte[10000];
             byte[] b_mac = null;
             byte[] b_send = null;
@@ -3985,7 +3985,7 @@ namespace PRIDALIN.JalviRel
 
 
             System.Net.Sockets.Socket socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            System.Net.IPEndPoint ep_remote = new IPEndPoint(IPAddress.Broadcast, 12000);
+            System.Net.IPEndPoint ep_remote = new IPEndPoint(IPAddress.Broadcast, Constants.nboot_remote_port);
             byte[] b = new byte[10000];
             byte[] b_mac = null;
             byte[] b_send = null;
