@@ -104,7 +104,6 @@ namespace PRIDALIN.JalviRel
             }
             set
             {
-                bool modified = (value != this._status);
                 this._status = value;
                 if (StatusChanged != null)
                     StatusChanged(this, status);

@@ -66,7 +66,6 @@ namespace PRIDALIN.JalviRel
 		public void FindFreeAddresses()
 		{
 			Device m;
-			PhysicalAddress m_address;
 			UInt32 mask, ip, net, addr;
 			Byte[] bytes;
 			IPAddress search_addr;

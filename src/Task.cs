@@ -747,37 +747,29 @@ namespace PRIDALIN.JalviRel
             try
             {
                 this.Status = e_task_status.Ready;
-                string path = new DirectoryInfo(Environment.CurrentDirectory).Parent.FullName;
 
                 RegistryKey RK = null;
                 RegistryValueKind RVK = RegistryValueKind.Unknown;
                 for (int i = 0; i < write_reg.Length; i++)
                 {
                     string[] reg_keys = write_reg[i].Split(new char[] { '=' });
-                    try
-                    {
-                        string[] path_keys = reg_keys[0].Split(new char[] { '\\' });
-                        string RK_path = "";
-                        string RK_name = path_keys[path_keys.Length - 1];
-                        for (int k = 1; k < path_keys.Length - 1; k++) RK_path += (RK_path.Length == 0 ? "" : "\\") + path_keys[k];
+                    string[] path_keys = reg_keys[0].Split(new char[] { '\\' });
+                    string RK_path = "";
+                    string RK_name = path_keys[path_keys.Length - 1];
+                    for (int k = 1; k < path_keys.Length - 1; k++) RK_path += (RK_path.Length == 0 ? "" : "\\") + path_keys[k];
 
-                        object key_obj = null;
-                        string[] key_param = reg_keys[1].Split(new char[] { ':' });
-                        switch (key_param[0])
-                        {
-                            case "dword": key_obj = short.Parse(key_param[1]);
-                                RVK = RegistryValueKind.DWord;
-                                break;
-                            case "fullpath": key_obj = new DirectoryInfo(Path.Combine(new DirectoryInfo(Environment.CurrentDirectory).FullName, key_param[1].Substring(1, key_param[1].Length - 2))).FullName;
-                                RVK = RegistryValueKind.String;
-                                break;
-                        }
-                        if (key_obj != null) { RK = Registry.CurrentUser.OpenSubKey(RK_path, true); if (RK != null) RK.SetValue(RK_name, key_obj, RVK); }
-                    }
-                    catch (Exception ex)
+                    object key_obj = null;
+                    string[] key_param = reg_keys[1].Split(new char[] { ':' });
+                    switch (key_param[0])
                     {
-                        throw;
+                        case "dword": key_obj = short.Parse(key_param[1]);
+                            RVK = RegistryValueKind.DWord;
+                            break;
+                        case "fullpath": key_obj = new DirectoryInfo(Path.Combine(new DirectoryInfo(Environment.CurrentDirectory).FullName, key_param[1].Substring(1, key_param[1].Length - 2))).FullName;
+                            RVK = RegistryValueKind.String;
+                            break;
                     }
+                    if (key_obj != null) { RK = Registry.CurrentUser.OpenSubKey(RK_path, true); if (RK != null) RK.SetValue(RK_name, key_obj, RVK); }
                 }
 
                 this.Status = e_task_status.Process;
@@ -1728,14 +1720,11 @@ namespace PRIDALIN.JalviRel
         public IP[] GetAddressNboot()
         {
             IP[] interface_infos = new IP[2];
-            System.Net.Sockets.Socket socket = null;
 
-            int broadcast_port = 12000;
             byte[] buffer_bootp_answer = new byte[1500];
             int timeout = 20000;
             int timeout_tmp = 0;
             int time_start = 0;
-            string str_param = "";
 
             inner_status = e_process_status.WaitingNboot;
             try
@@ -2332,7 +2321,6 @@ namespace PRIDALIN.JalviRel
             System.IO.StreamReader reader = null;
             System.Net.HttpWebRequest request = null;
             WebResponse response = null;
-            e_transport_protocols tpt = transport_protocol;
             UInt32 iContentLength;
             UInt32 iWritten;
 
@@ -2436,7 +2424,7 @@ namespace PRIDALIN.JalviRel
                 
                 if (disposing) return false;
                 reader = new System.IO.StreamReader(response.GetResponseStream());
-                String str = reader.ReadToEnd().Trim();
+                reader.ReadToEnd();
                 inner_status = e_process_status.Completed;
                 return true;
             }
@@ -2742,7 +2730,6 @@ namespace PRIDALIN.JalviRel
 
             e_data_type data_type = e_data_type.NONE;
 
-            bool change_ip_back = false;
             int eth_param = -1;
 
             int counter = this.parameters.Length / 2;
@@ -2802,7 +2789,6 @@ namespace PRIDALIN.JalviRel
                     #region Set same network ip address
                     if (set_net(mac, tasks.Devices[mac].free_address_ip, tasks.Devices[mac].ep_address_mask, tasks.Devices[mac].ep_address_ip, false))
                     {
-                        change_ip_back = true;
                         if (((Device8xx)tasks.Devices[mac]).card == e_cards.TK885 && !((Device8xx)tasks.Devices[mac]).is_bonding)
                         {
                             eth_param = ((Device8xx)tasks.Devices[mac]).address_mac.Equals(((Device8xx)tasks.Devices[mac]).address_mac_0) ? 1 : 0;
@@ -3160,9 +3146,6 @@ namespace PRIDALIN.JalviRel
                                 b_mac = new byte[3];
                                 Array.Copy(responses[i].Response, 0, b_mac, 0, 3);
                                 string d = Encoding.ASCII.GetString(b_mac);
-                                b_mac = new byte[22];
-                                Array.Copy(responses[i].Response, 3, b_mac, 0, 22);
-                                string d1 = Encoding.ASCII.GetString(b_mac);
                                 short d2 = (short)((responses[i].Response[71] << 8) + responses[i].Response[72]);
 
                                 int shf = 0;
@@ -3362,8 +3345,6 @@ namespace PRIDALIN.JalviRel
             byte[] b = new byte[10000];
             byte[] mac_bytes = null;
             byte[] b_send = null;
-            IPAddress ip_type = null;
-            PhysicalAddress mac_tmp = null;
             string hwaddr = "";
             string iface = "";
             string str_param = "";
@@ -3406,7 +3387,7 @@ namespace PRIDALIN.JalviRel
                 int bytes_len = 0;
                 for (int i = 0; i < iterator; i++)
                 {
-                    bytes_len = socket.SendTo(b_send, ep_remote);
+                    socket.SendTo(b_send, ep_remote);
                     bytes_len = 0;
                     socket.Blocking = true;
                     try
@@ -3553,7 +3534,7 @@ namespace PRIDALIN.JalviRel
                 b_send = System.Text.Encoding.UTF8.GetBytes(str_param);
                 for (int i = 0; i < send_total; i++)
                 {
-                    send_count = socket.SendTo(b_send, ep_remote);
+                    socket.SendTo(b_send, ep_remote);
                     send_count = 0;
                     try
                     {
@@ -3620,7 +3601,7 @@ namespace PRIDALIN.JalviRel
                     socket.ReceiveTimeout = 1000;
                     for (int i = 0; i < send_total; i++)
                     {
-                        send_count = socket.SendTo(b_send, ep_remote);
+                        socket.SendTo(b_send, ep_remote);
                         send_count = 0;
                         try
                         {
@@ -3632,7 +3613,6 @@ namespace PRIDALIN.JalviRel
                         {
                             string str = System.Text.Encoding.UTF8.GetString(b, 0, send_count);
                             MessageParameters mp = new MessageParameters(str);
-                            PhysicalAddress mac_tmp = PhysicalAddress.Parse(address_mac_0.Replace(":", ""));
                             byte ip_num = 1; if (bonding != e_adress_bonding.NONE) ip_num = 2;
                             if (mp["IFACE" + ip_num.ToString() + "_HWADDR"].value == str_mac_display && (!mp.ContainsKey("REQUEST_ID") || (mp.ContainsKey("REQUEST_ID") && mp["REQUEST_ID"].value == request_id.ToString())))
                             {
@@ -3659,7 +3639,7 @@ namespace PRIDALIN.JalviRel
                 {
                     str_param += "&reboot=1";
                     b_send = System.Text.Encoding.UTF8.GetBytes(str_param);
-                    send_count = socket.SendTo(b_send, ep_remote);
+                    socket.SendTo(b_send, ep_remote);
                     counter = Math.Max(0, this.param_int);
                     if (counter > 0)
                     {
@@ -3705,7 +3685,6 @@ namespace PRIDALIN.JalviRel
 
             string str_param = "";
             PhysicalAddress mac = null;
-            PhysicalAddress mac1 = null;
 
             IPAddress ip = null;
 
@@ -3721,7 +3700,6 @@ namespace PRIDALIN.JalviRel
             byte[] b_mac = null;
             byte[] b_send = null;
             string str_mac_display = "";
-            e_adress_bonding bonding = e_adress_bonding.NONE;
             Thread task = null;
 
             try
@@ -3755,10 +3733,7 @@ namespace PRIDALIN.JalviRel
                 int request_id = rnd.Next(Int32.MinValue, Int32.MaxValue);
                 str_param = "cmd=set_net&request_id=" + request_id;
 
-                bonding = ((Device8xx)tasks.Devices[mac]).eth_bonding;
                 bonding_changed = !(((Device8xx)tasks.Devices[mac]).eth_bonding == this.address_bonding);
-
-                int bondings = 1;
 
                 if (!net_changed && bonding_changed) net_changed = true;
                 if (!net_changed) if (!((Device8xx)tasks.Devices[mac]).address_ip_0.Equals(IPAddress.Parse(address_ip_0))) net_changed = true;
@@ -3802,7 +3777,7 @@ namespace PRIDALIN.JalviRel
                 b_send = System.Text.Encoding.UTF8.GetBytes(str_param);
                 for (int i = 0; i < send_total; i++)
                 {
-                    send_count = socket.SendTo(b_send, ep_remote);
+                    socket.SendTo(b_send, ep_remote);
                     send_count = 0;
                     try
                     {
@@ -3918,7 +3893,7 @@ namespace PRIDALIN.JalviRel
                 b_send = System.Text.Encoding.UTF8.GetBytes(str_param);
                 for (int i = 0; i < send_total; i++)
                 {
-                    send_count = socket.SendTo(b_send, ep_remote);
+                    socket.SendTo(b_send, ep_remote);
                     send_count = 0;
                     try
                     {
@@ -4031,7 +4006,7 @@ namespace PRIDALIN.JalviRel
                 b_send = System.Text.Encoding.UTF8.GetBytes(str_param);
                 for (int i = 0; i < send_total; i++)
                 {
-                    send_count = socket.SendTo(b_send, ep_remote);
+                    socket.SendTo(b_send, ep_remote);
                     send_count = 0;
                     try
                     {
