@@ -1093,9 +1093,9 @@ namespace PRIDALIN.JalviRel
         private string GetFileName(e_data_type data_type)
         {
             string path = null;
-            string str1 = null;
-            string str2 = null;
-            string str3 = null;
+            string file_name = null;
+            string file_ext = null;
+            string file_path = null;
             string[] files = null;
 
             try
@@ -1106,73 +1106,73 @@ namespace PRIDALIN.JalviRel
                     switch (data_type)
                     {
                         case e_data_type.Firmware:
-                            path = Constants.path_firmwares; str2 = Constants.file_ext_firmware;
+                            path = Constants.path_firmwares; file_ext = Constants.file_ext_firmware;
                             if (this.protocol == e_protocols.iec101 || this.protocol == e_protocols.iec104)
                             {
                                 if (this.card != e_cards.TK400 && this.card != e_cards.TK401L && this.card != e_cards.TK460)
                                 {
-                                    str1 = Path.Combine(path, this.card.ToString() + "/" + this.protocol.ToString() + str2);
+                                    file_name = Path.Combine(path, this.card.ToString() + "/" + this.protocol.ToString() + file_ext);
                                 }
                                 else
                                 {
-                                    str1 = "asciireg" + this.protocol.ToString().Trim().Substring(3);
-                                    if (this.transmission == e_transmission_types.Binary) str1 += "b";
-                                    else if (this.transmission == e_transmission_types.UART) str1 += "u";
-                                    else str1 += "_";
-                                    if (this.card == e_cards.TK460) str1 += this.card_type.ToString().Trim().Substring(0, 3); else str1 += this.card.ToString().Trim().Substring(2);
-                                    str1 += "v*.hex";
-                                    files = Directory.GetFiles(Constants.path_debug_correction + Constants.path_firmwares + this.card.ToString() + "/", str1);
-                                    if (files.Length > 0) str1 = files[0];
+                                    file_name = "asciireg" + this.protocol.ToString().Trim().Substring(3);
+                                    if (this.transmission == e_transmission_types.Binary) file_name += "b";
+                                    else if (this.transmission == e_transmission_types.UART) file_name += "u";
+                                    else file_name += "_";
+                                    if (this.card == e_cards.TK460) file_name += this.card_type.ToString().Trim().Substring(0, 3); else file_name += this.card.ToString().Trim().Substring(2);
+                                    file_name += "v*.hex";
+                                    files = Directory.GetFiles(Constants.path_debug_correction + Constants.path_firmwares + this.card.ToString() + "/", file_name);
+                                    if (files.Length > 0) file_name = files[0];
                                 }
                             }
                             else if (this.protocol == e_protocols.roundrobin)
                             {
-                                str1 = this.protocol.ToString().Trim() + "v*.hex";
-                                files = Directory.GetFiles(Constants.path_debug_correction + Constants.path_firmwares + this.card.ToString() + "/", str1);
-                                if (files.Length > 0) str1 = files[0];
+                                file_name = this.protocol.ToString().Trim() + "v*.hex";
+                                files = Directory.GetFiles(Constants.path_debug_correction + Constants.path_firmwares + this.card.ToString() + "/", file_name);
+                                if (files.Length > 0) file_name = files[0];
                             }
                             else if (this.protocol == e_protocols.modbus)
                             {
                                 if (this.card != e_cards.TK460)
-                                    str1 = Constants.path_debug_correction + Path.Combine(path, this.card.ToString() + "/" + this.protocol.ToString() + str2);
+                                    file_name = Constants.path_debug_correction + Path.Combine(path, this.card.ToString() + "/" + this.protocol.ToString() + file_ext);
                                 else
-                                    str1 = Constants.path_debug_correction + Path.Combine(path, this.card.ToString() + "/" + this.protocol.ToString() + this.card_type.ToString().Trim().Substring(0, 3) + str2);
+                                    file_name = Constants.path_debug_correction + Path.Combine(path, this.card.ToString() + "/" + this.protocol.ToString() + this.card_type.ToString().Trim().Substring(0, 3) + file_ext);
                             }
                             else
-                                str1 = Constants.path_debug_correction + Path.Combine(path, this.card.ToString() + "/" + this.protocol.ToString() + str2);
+                                file_name = Constants.path_debug_correction + Path.Combine(path, this.card.ToString() + "/" + this.protocol.ToString() + file_ext);
                             break;
                     }
-                    str3 = str1;
+                    file_path = file_name;
                 }
                 else
                 {
                     switch (data_type)
                     {
                         case e_data_type.Firmware:
-                            path = Constants.path_firmwares; str1 = Constants.file_name_firmware; str2 = Constants.file_ext_firmware;
+                            path = Constants.path_firmwares; file_name = Constants.file_name_firmware; file_ext = Constants.file_ext_firmware;
                             break;
                         case e_data_type.NONE:
-                            path = Constants.path_settings; str1 = Constants.file_name_settings; str2 = Constants.file_ext_settings;
+                            path = Constants.path_settings; file_name = Constants.file_name_settings; file_ext = Constants.file_ext_settings;
                             break;
                         case e_data_type.Icd:
-                            path = Constants.path_settings; str1 = Constants.file_name_settings; str2 = Constants.file_ext_icd;
+                            path = Constants.path_settings; file_name = Constants.file_name_settings; file_ext = Constants.file_ext_icd;
                             break;
                     }
-                    if (str1 != null)
+                    if (file_name != null)
                     {
                         for (int i = 1; i < 10000; i++)
                         {
-                            str3 = Path.Combine(path, str1 + i.ToString().PadLeft(4, '0') + str2);
-                            if (!File.Exists(Constants.path_debug_correction + str3))
+                            file_path = Path.Combine(path, file_name + i.ToString().PadLeft(4, '0') + file_ext);
+                            if (!File.Exists(Constants.path_debug_correction + file_path))
                             {
-                                File.Create(Constants.path_debug_correction + str3).Close();
+                                File.Create(Constants.path_debug_correction + file_path).Close();
                                 break;
                             }
-                            str3 = null;
+                            file_path = null;
                         }
                     }
                 }
-                return str3;
+                return file_path;
             }
             catch (Exception ex)
             {
@@ -1373,29 +1373,29 @@ namespace PRIDALIN.JalviRel
             {
                 this.Status = e_task_status.Ready;
 
-                string[] tmp_str_arr = multicommand.Split(new string[]{ "command=" }, StringSplitOptions.RemoveEmptyEntries);
-                multi_commands tmp_list = new multi_commands(tmp_str_arr.Length);
+                string[] command_texts = multicommand.Split(new string[]{ "command=" }, StringSplitOptions.RemoveEmptyEntries);
+                multi_commands commands = new multi_commands(command_texts.Length);
                 
                 if(disposing) return;
 
-                for (int i = 0; i < tmp_str_arr.Length; i++) 
+                for (int i = 0; i < command_texts.Length; i++) 
                 {
-                    string[] tmp_str_arr_2 = tmp_str_arr[i].Split(new char[] {'&'}, StringSplitOptions.RemoveEmptyEntries);
-                    multi_params mp = new multi_params(tmp_str_arr_2.Length - 1);
-                    for (int j = 1; j < tmp_str_arr_2.Length; j++) 
+                    string[] command_parts = command_texts[i].Split(new char[] {'&'}, StringSplitOptions.RemoveEmptyEntries);
+                    multi_params mp = new multi_params(command_parts.Length - 1);
+                    for (int j = 1; j < command_parts.Length; j++) 
                     {
-                        string[] tmp_str_arr_3 = tmp_str_arr_2[j].Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
-                        if (tmp_str_arr_3.Length == 2) mp.Add(new multi_param() { name = tmp_str_arr_3[0], value = tmp_str_arr_3[1] });
+                        string[] name_value = command_parts[j].Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (name_value.Length == 2) mp.Add(new multi_param() { name = name_value[0], value = name_value[1] });
                     }
-                    tmp_list.Add(tmp_str_arr_2[0], mp);                  
+                    commands.Add(command_parts[0], mp);                  
                 }
 
                 this.Status = e_task_status.Process;
                 
-                for (int i = 0; i < tmp_list.Count; i++) 
+                for (int i = 0; i < commands.Count; i++) 
                 {
                     if(disposing) return;
-                    log.Write("-- command " + i.ToString().PadLeft(3, '0') + ": " + tmp_list[i].ToString(), Log.eCategory.Multicomand);
+                    log.Write("-- command " + i.ToString().PadLeft(3, '0') + ": " + commands[i].ToString(), Log.eCategory.Multicomand);
 
                     if(disposing) return;
                     if (!this.IsInterfacesSettingsValid)
@@ -1409,14 +1409,14 @@ namespace PRIDALIN.JalviRel
 
                     tmp_step = step;
                     string mp_str = "";
-                    for (int j = 0; j < tmp_list[i].parameters.Count; j++) mp_str += tmp_list[i].parameters[j].name + "=" + tmp_list[i].parameters[j].value + "; ";
+                    for (int j = 0; j < commands[i].parameters.Count; j++) mp_str += commands[i].parameters[j].name + "=" + commands[i].parameters[j].value + "; ";
                     if(mp_str.Length > 0) log.Write("---- parameters: " + mp_str, Log.eCategory.Multicomand);
-                    switch (tmp_list[i].command)
+                    switch (commands[i].command)
                     {
                         case "copy":
                             if (disposing) return;
 
-                            if (i > 0 && tmp_list[i - 1].command == "sleep")
+                            if (i > 0 && commands[i - 1].command == "sleep")
                             {
                                 step++; log.Write("------ step=" + step.ToString().PadLeft(2, '0'), Log.eCategory.Multicomand);
                                 if (disposing) return;
@@ -1430,37 +1430,37 @@ namespace PRIDALIN.JalviRel
                             List<string> copy_params = new List<string>();
                             this.command = e_commands.Copy;
                             this.comm_line = e_comm_lines.Ethernet;
-                            for (int k = 0; k < tmp_list[i].parameters.Count; k++)
+                            for (int k = 0; k < commands[i].parameters.Count; k++)
                             {
-                                switch (tmp_list[i].parameters[k].name)
+                                switch (commands[i].parameters[k].name)
                                 {
-                                    case "transport_protocol": transport_protocol = (e_transport_protocols)Enum.Parse(typeof(e_transport_protocols), tmp_list[i].parameters[k].value); break;
-                                    case "phase": phase = tmp_list[i].parameters[k].value; break;
-                                    case "address_mac_0": address_mac_0 = tmp_list[i].parameters[k].value; break;
-                                    case "card": card = (e_cards)Enum.Parse(typeof(e_cards), tmp_list[i].parameters[k].value.Replace("-", "")); break;
-                                    case "user": user = tmp_list[i].parameters[k].value; break;
-                                    case "password": password = tmp_list[i].parameters[k].value; break;
-                                    case "user_alt": user_alt = tmp_list[i].parameters[k].value; break;
-                                    case "password_alt": password_alt = tmp_list[i].parameters[k].value; break;
-                                    case "address": address = tmp_list[i].parameters[k].value; break;
-                                    case "retry": try { retry = ushort.Parse(tmp_list[i].parameters[k].value); }catch{} break;
-                                    case "retry_time": try { retry_time = TimeSpan.FromSeconds(Int32.Parse(tmp_list[i].parameters[k].value)); }catch{} break;
-                                    case "descr": multicommand_descr = tmp_list[i].parameters[k].value; break;
+                                    case "transport_protocol": transport_protocol = (e_transport_protocols)Enum.Parse(typeof(e_transport_protocols), commands[i].parameters[k].value); break;
+                                    case "phase": phase = commands[i].parameters[k].value; break;
+                                    case "address_mac_0": address_mac_0 = commands[i].parameters[k].value; break;
+                                    case "card": card = (e_cards)Enum.Parse(typeof(e_cards), commands[i].parameters[k].value.Replace("-", "")); break;
+                                    case "user": user = commands[i].parameters[k].value; break;
+                                    case "password": password = commands[i].parameters[k].value; break;
+                                    case "user_alt": user_alt = commands[i].parameters[k].value; break;
+                                    case "password_alt": password_alt = commands[i].parameters[k].value; break;
+                                    case "address": address = commands[i].parameters[k].value; break;
+                                    case "retry": try { retry = ushort.Parse(commands[i].parameters[k].value); }catch{} break;
+                                    case "retry_time": try { retry_time = TimeSpan.FromSeconds(Int32.Parse(commands[i].parameters[k].value)); }catch{} break;
+                                    case "descr": multicommand_descr = commands[i].parameters[k].value; break;
                                     default:
-                                        if (tmp_list[i].parameters[k].name.Contains("_file_name"))
+                                        if (commands[i].parameters[k].name.Contains("_file_name"))
                                         {
-                                            if (tmp_list[i].parameters[k].value.Contains("$$file:"))
+                                            if (commands[i].parameters[k].value.Contains("$$file:"))
                                             {
-                                                temp_file tf = temp_names.Add(tmp_list[i].parameters[k].value.Substring(tmp_list[i].parameters[k].value.IndexOf(':') + 1));
-                                                tmp_list[i].parameters[k].value = tf.file;
+                                                temp_file tf = temp_names.Add(commands[i].parameters[k].value.Substring(commands[i].parameters[k].value.IndexOf(':') + 1));
+                                                commands[i].parameters[k].value = tf.file;
                                             }
-                                            else if (tmp_list[i].parameters[k].value.Contains("$"))
+                                            else if (commands[i].parameters[k].value.Contains("$"))
                                             {
-                                                string key = tmp_list[i].parameters[k].value.Substring(1);
-                                                if (temp_names.ContainsKey(key)) tmp_list[i].parameters[k].value = temp_names[key].file;
+                                                string key = commands[i].parameters[k].value.Substring(1);
+                                                if (temp_names.ContainsKey(key)) commands[i].parameters[k].value = temp_names[key].file;
                                             }
 
-                                            copy_params.Add(tmp_list[i].parameters[k].value + modify_head); modify_head = "";
+                                            copy_params.Add(commands[i].parameters[k].value + modify_head); modify_head = "";
                                             string file_dest = copy_params[copy_params.Count - 1].Trim();
 
                                             if (file_dest.ToLower().EndsWith(".icd") && !file_dest.StartsWith("ftp"))
@@ -1541,9 +1541,9 @@ namespace PRIDALIN.JalviRel
                             if (disposing) return;
                             step++; log.Write("------ step=" + step.ToString().PadLeft(2, '0'), Log.eCategory.Multicomand);
                             this.inner_status = e_process_status.WaitingReply; this.progress = 0;
-                            int ms = 0; try { ms = Int32.Parse(tmp_list[i].parameters[0].value); }
+                            int ms = 0; try { ms = Int32.Parse(commands[i].parameters[0].value); }
                             catch { }
-                            if (tmp_list[i].parameters.Count > 0)
+                            if (commands[i].parameters.Count > 0)
                             {
                                 if (ms > 0)
                                 {
@@ -1556,7 +1556,7 @@ namespace PRIDALIN.JalviRel
                         case "set_net":
                             step++; log.Write("------ step=" + step.ToString().PadLeft(2, '0'), Log.eCategory.Multicomand);
 
-                            if (i > 0 && tmp_list[i - 1].command == "sleep")
+                            if (i > 0 && commands[i - 1].command == "sleep")
                             {
                                 log.Write("------ scanning devices ...", Log.eCategory.Multicomand);
                                 task_scan_devices(this);
@@ -1569,14 +1569,14 @@ namespace PRIDALIN.JalviRel
                             IPAddress gate = null;
                             this.command = e_commands.SetAddress;
                             this.comm_line = e_comm_lines.Ethernet;
-                            for (int k = 0; k < tmp_list[i].parameters.Count; k++)
+                            for (int k = 0; k < commands[i].parameters.Count; k++)
                             {
-                                switch (tmp_list[i].parameters[k].name)
+                                switch (commands[i].parameters[k].name)
                                 {
-                                    case "address_mac": mac = null; try { mac = PhysicalAddress.Parse(tmp_list[i].parameters[k].value); }catch{} break;
-                                    case "address_ip": ip0 = null; try { ip0 = IPAddress.Parse(tmp_list[i].parameters[k].value); } catch { } break;
-                                    case "address_mask": mask0 = null; try { mask0 = IPAddress.Parse(tmp_list[i].parameters[k].value); } catch { } break;
-                                    case "address_gate": gate = null; try { gate = IPAddress.Parse(tmp_list[i].parameters[k].value); } catch { } break;
+                                    case "address_mac": mac = null; try { mac = PhysicalAddress.Parse(commands[i].parameters[k].value); }catch{} break;
+                                    case "address_ip": ip0 = null; try { ip0 = IPAddress.Parse(commands[i].parameters[k].value); } catch { } break;
+                                    case "address_mask": mask0 = null; try { mask0 = IPAddress.Parse(commands[i].parameters[k].value); } catch { } break;
+                                    case "address_gate": gate = null; try { gate = IPAddress.Parse(commands[i].parameters[k].value); } catch { } break;
                                 }
                             }
 
@@ -3140,62 +3140,62 @@ namespace PRIDALIN.JalviRel
 
                             if (responses[i].Response.Length > 25 && Encoding.ASCII.GetString(responses[i].Response, 7, 18) == "IPIDENTIFICATIONOK")
                             {
-                                byte[] b_mac = new byte[6];
-                                Array.Copy(responses[i].Response, 25, b_mac, 0, 6);
-                                PhysicalAddress mac = new PhysicalAddress(b_mac);
-                                b_mac = new byte[3];
-                                Array.Copy(responses[i].Response, 0, b_mac, 0, 3);
-                                string d = Encoding.ASCII.GetString(b_mac);
-                                short d2 = (short)((responses[i].Response[71] << 8) + responses[i].Response[72]);
+                                byte[] field = new byte[6];
+                                Array.Copy(responses[i].Response, 25, field, 0, 6);
+                                PhysicalAddress mac = new PhysicalAddress(field);
+                                field = new byte[3];
+                                Array.Copy(responses[i].Response, 0, field, 0, 3);
+                                string protocol_code = Encoding.ASCII.GetString(field);
+                                short protocol_version = (short)((responses[i].Response[71] << 8) + responses[i].Response[72]);
 
-                                int shf = 0;
-                                if (d == "CSO" && d2 == 143) { shf = 20; }
+                                int shift = 0;
+                                if (protocol_code == "CSO" && protocol_version == 143) { shift = 20; }
 
-                                str_node = responses[i].Response[150 + shf].ToString().PadLeft(2, '0') + "." + responses[i].Response[151 + shf].ToString().PadLeft(2, '0');
+                                str_node = responses[i].Response[150 + shift].ToString().PadLeft(2, '0') + "." + responses[i].Response[151 + shift].ToString().PadLeft(2, '0');
                                 
-                                if (responses[i].ResponseLength >= 158 + shf)
+                                if (responses[i].ResponseLength >= 158 + shift)
                                 {
                                     str_net_0 =
-                                        responses[i].Response[154 + shf] == 255 && responses[i].Response[155 + shf] == 255 ?
-                                        "unknown" : responses[i].Response[154 + shf].ToString().PadLeft(2, '0') + "." + responses[i].Response[155 + shf].ToString().PadLeft(2, '0');
+                                        responses[i].Response[154 + shift] == 255 && responses[i].Response[155 + shift] == 255 ?
+                                        "unknown" : responses[i].Response[154 + shift].ToString().PadLeft(2, '0') + "." + responses[i].Response[155 + shift].ToString().PadLeft(2, '0');
                                     str_net_1 =
-                                        responses[i].Response[156 + shf] == 255 && responses[i].Response[157 + shf] == 255 ?
-                                        "unknown" : responses[i].Response[156 + shf].ToString().PadLeft(2, '0') + "." + responses[i].Response[157 + shf].ToString().PadLeft(2, '0');
+                                        responses[i].Response[156 + shift] == 255 && responses[i].Response[157 + shift] == 255 ?
+                                        "unknown" : responses[i].Response[156 + shift].ToString().PadLeft(2, '0') + "." + responses[i].Response[157 + shift].ToString().PadLeft(2, '0');
                                 }
 
-                                b_mac = new byte[4];
-                                Array.Copy(responses[i].Response, 130 + shf, b_mac, 0, 4);
-                                IPAddress ipaddr = new IPAddress(b_mac);
-                                Array.Copy(responses[i].Response, 134 + shf, b_mac, 0, 4);
-                                IPAddress ipmask = new IPAddress(b_mac);
-                                Array.Copy(responses[i].Response, 138 + shf, b_mac, 0, 4);
-                                IPAddress ipgate = new IPAddress(b_mac);
+                                field = new byte[4];
+                                Array.Copy(responses[i].Response, 130 + shift, field, 0, 4);
+                                IPAddress ipaddr = new IPAddress(field);
+                                Array.Copy(responses[i].Response, 134 + shift, field, 0, 4);
+                                IPAddress ipmask = new IPAddress(field);
+                                Array.Copy(responses[i].Response, 138 + shift, field, 0, 4);
+                                IPAddress ipgate = new IPAddress(field);
 
-                                b_mac = new byte[39];
-                                Array.Copy(responses[i].Response, 31, b_mac, 0, b_mac.Length);
-                                for (int j = 0; j < b_mac.Length; j++)
+                                field = new byte[39];
+                                Array.Copy(responses[i].Response, 31, field, 0, field.Length);
+                                for (int j = 0; j < field.Length; j++)
                                 {
-                                    if (b_mac[j] == 0) b_mac[j] = 32;
+                                    if (field[j] == 0) field[j] = 32;
                                 }
-                                string desription = Encoding.ASCII.GetString(b_mac);
+                                string description = Encoding.ASCII.GetString(field);
                                 string iedname = "unknown";
                                 string bondingmode = "";
-                                if (responses[i].Response.Length - (158 + shf) >= 16)
+                                if (responses[i].Response.Length - (158 + shift) >= 16)
                                 {
-                                    b_mac = new byte[16];
-                                    Array.Copy(responses[i].Response, 158 + shf, b_mac, 0, b_mac.Length);
-                                    for (int j = 0; j < b_mac.Length; j++)
+                                    field = new byte[16];
+                                    Array.Copy(responses[i].Response, 158 + shift, field, 0, field.Length);
+                                    for (int j = 0; j < field.Length; j++)
                                     {
-                                        if (b_mac[j] == 0) b_mac[j] = 32;
+                                        if (field[j] == 0) field[j] = 32;
                                     }
-                                    iedname = Encoding.ASCII.GetString(b_mac);
+                                    iedname = Encoding.ASCII.GetString(field);
                                 }
                                 if (!tasks.Devices.ContainsKey(mac))
                                 {
                                     tasks.Devices.Add(mac,
                                         new Device(mac, ipaddr, ipmask, ipgate,
                                         responses[i].InterfaceInfos.Ip, responses[i].InterfaceInfos.Mask, responses[i].InterfaceInfos.Gate,
-                                        d, str_node, str_net_0, str_net_1, desription, iedname, bondingmode));
+                                        protocol_code, str_node, str_net_0, str_net_1, description, iedname, bondingmode));
                                 }
                             }
                             break;
@@ -3446,7 +3446,7 @@ namespace PRIDALIN.JalviRel
 
             IPAddress ip = null;
 
-            int send_count = 0;
+            int bytes_len = 0;
             int send_total = 10;
             byte progress = 10;
             int timeout = 1000;
@@ -3535,16 +3535,16 @@ namespace PRIDALIN.JalviRel
                 for (int i = 0; i < send_total; i++)
                 {
                     socket.SendTo(b_send, ep_remote);
-                    send_count = 0;
+                    bytes_len = 0;
                     try
                     {
-                        send_count = socket.Receive(b);
+                        bytes_len = socket.Receive(b);
                     }
                     catch (Exception ex) { }
                     this.Progress += progress;
-                    if (send_count > 0)
+                    if (bytes_len > 0)
                     {
-                        string str = System.Text.Encoding.UTF8.GetString(b, 0, send_count);
+                        string str = System.Text.Encoding.UTF8.GetString(b, 0, bytes_len);
                         MessageParameters mp = new MessageParameters(str);
                         if (mp["IFACE0_HWADDR"].value == str_mac_display && (!mp.ContainsKey("REQUEST_ID") || (mp.ContainsKey("REQUEST_ID") && mp["REQUEST_ID"].value == request_id.ToString())))
                         {
@@ -3557,7 +3557,7 @@ namespace PRIDALIN.JalviRel
                     }
 
                 }
-                if (send_count == 0) throw new ApplicationException(Texts[517].Value);
+                if (bytes_len == 0) throw new ApplicationException(Texts[517].Value);
 
 
                 ((Device8xx)tasks.Devices[mac]).eth_bonding = this.address_bonding;
@@ -3597,21 +3597,21 @@ namespace PRIDALIN.JalviRel
                     str_param += "&toflash=1";
                     b_send = System.Text.Encoding.UTF8.GetBytes(str_param);
                     socket.ReceiveTimeout = 100;
-                    while (true) { try { send_count = socket.Receive(b); } catch { break; } }
+                    while (true) { try { bytes_len = socket.Receive(b); } catch { break; } }
                     socket.ReceiveTimeout = 1000;
                     for (int i = 0; i < send_total; i++)
                     {
                         socket.SendTo(b_send, ep_remote);
-                        send_count = 0;
+                        bytes_len = 0;
                         try
                         {
-                            send_count = socket.Receive(b);
+                            bytes_len = socket.Receive(b);
                         }
                         catch (Exception ex) { }
                         this.Progress += progress;
-                        if (send_count > 0)
+                        if (bytes_len > 0)
                         {
-                            string str = System.Text.Encoding.UTF8.GetString(b, 0, send_count);
+                            string str = System.Text.Encoding.UTF8.GetString(b, 0, bytes_len);
                             MessageParameters mp = new MessageParameters(str);
                             byte ip_num = 1; if (bonding != e_adress_bonding.NONE) ip_num = 2;
                             if (mp["IFACE" + ip_num.ToString() + "_HWADDR"].value == str_mac_display && (!mp.ContainsKey("REQUEST_ID") || (mp.ContainsKey("REQUEST_ID") && mp["REQUEST_ID"].value == request_id.ToString())))
@@ -3624,7 +3624,7 @@ namespace PRIDALIN.JalviRel
                             }
                         }
                     }
-                    if (send_count == 0) throw new ApplicationException(Texts[520].Value);
+                    if (bytes_len == 0) throw new ApplicationException(Texts[520].Value);
                     ((Device8xx)tasks.Devices[mac]).address_ip_1 = IPAddress.Parse(address_ip_1);
                     ((Device8xx)tasks.Devices[mac]).address_mask_1 = IPAddress.Parse(address_mask_1);
                     ((Device8xx)tasks.Devices[mac]).address_gate_1 = IPAddress.Parse(address_gate_1);
@@ -3688,7 +3688,7 @@ namespace PRIDALIN.JalviRel
 
             IPAddress ip = null;
 
-            int send_count = 0;
+            int bytes_len = 0;
             int send_total = 10;
             byte progress = 10;
             int timeout = 1000;
@@ -3778,16 +3778,16 @@ namespace PRIDALIN.JalviRel
                 for (int i = 0; i < send_total; i++)
                 {
                     socket.SendTo(b_send, ep_remote);
-                    send_count = 0;
+                    bytes_len = 0;
                     try
                     {
-                        send_count = socket.Receive(b);
+                        bytes_len = socket.Receive(b);
                     }
                     catch (Exception ex) { }
                     this.Progress += progress;
-                    if (send_count > 0)
+                    if (bytes_len > 0)
                     {
-                        string str = System.Text.Encoding.UTF8.GetString(b, 0, send_count);
+                        string str = System.Text.Encoding.UTF8.GetString(b, 0, bytes_len);
                         MessageParameters mp = new MessageParameters(str);
                         if (mp["IFACE0_HWADDR"].value == str_mac_display && (!mp.ContainsKey("REQUEST_ID") || (mp.ContainsKey("REQUEST_ID") && mp["REQUEST_ID"].value == request_id.ToString())))
                         {
@@ -3800,7 +3800,7 @@ namespace PRIDALIN.JalviRel
                     }
 
                 }
-                if (send_count == 0) throw new ApplicationException(Texts[517].Value);
+                if (bytes_len == 0) throw new ApplicationException(Texts[517].Value);
 
 
                 ((Device8xx)tasks.Devices[mac]).address_ip_0 = IPAddress.Parse(address_ip_1);
@@ -3837,7 +3837,7 @@ namespace PRIDALIN.JalviRel
             string str_param = "";
             PhysicalAddress mac = null;
 
-            int send_count = 0;
+            int bytes_len = 0;
             int send_total = 10;
             byte progress = 10;
             int timeout = 15000;
@@ -3894,16 +3894,16 @@ namespace PRIDALIN.JalviRel
                 for (int i = 0; i < send_total; i++)
                 {
                     socket.SendTo(b_send, ep_remote);
-                    send_count = 0;
+                    bytes_len = 0;
                     try
                     {
-                        send_count = socket.Receive(b);
+                        bytes_len = socket.Receive(b);
                     }
                     catch (Exception ex) { }
                     this.Progress += progress;
-                    if (send_count > 0)
+                    if (bytes_len > 0)
                     {
-                        string str = System.Text.Encoding.UTF8.GetString(b, 0, send_count);
+                        string str = System.Text.Encoding.UTF8.GetString(b, 0, bytes_len);
                         MessageParameters mp = new MessageParameters(str);
                         if (mp["IFACE0_HWADDR"].value == str_mac_display && (!mp.ContainsKey("REQUEST_ID") || (mp.ContainsKey("REQUEST_ID") && mp["REQUEST_ID"].value == request_id.ToString())))
                         {
@@ -3920,7 +3920,7 @@ namespace PRIDALIN.JalviRel
                     }
 
                 }
-                if (send_count == 0) throw new ApplicationException(Texts[528].Value);
+                if (bytes_len == 0) throw new ApplicationException(Texts[528].Value);
 
                 ((Device8xx)tasks.Devices[mac]).service_www = this.service_www ? Device8xx.e_param_state.on : Device8xx.e_param_state.off;
                 ((Device8xx)tasks.Devices[mac]).service_ssh = this.service_ssh ? Device8xx.e_param_state.on : Device8xx.e_param_state.off;
@@ -3953,7 +3953,7 @@ namespace PRIDALIN.JalviRel
             string str_param = "";
             PhysicalAddress mac = null;
 
-            int send_count = 0;
+            int bytes_len = 0;
             int send_total = 10;
             byte progress = 10;
             int timeout = 15000;
@@ -4007,16 +4007,16 @@ namespace PRIDALIN.JalviRel
                 for (int i = 0; i < send_total; i++)
                 {
                     socket.SendTo(b_send, ep_remote);
-                    send_count = 0;
+                    bytes_len = 0;
                     try
                     {
-                        send_count = socket.Receive(b);
+                        bytes_len = socket.Receive(b);
                     }
                     catch (Exception ex) { }
                     this.Progress += progress;
-                    if (send_count > 0)
+                    if (bytes_len > 0)
                     {
-                        string str = System.Text.Encoding.UTF8.GetString(b, 0, send_count);
+                        string str = System.Text.Encoding.UTF8.GetString(b, 0, bytes_len);
                         MessageParameters mp = new MessageParameters(str);
                         if (mp["IFACE0_HWADDR"].value == str_mac_display && (!mp.ContainsKey("REQUEST_ID") || (mp.ContainsKey("REQUEST_ID") && mp["REQUEST_ID"].value == request_id.ToString())))
                         {
@@ -4027,7 +4027,7 @@ namespace PRIDALIN.JalviRel
                     }
 
                 }
-                if (send_count == 0) throw new ApplicationException(Texts[534].Value);
+                if (bytes_len == 0) throw new ApplicationException(Texts[534].Value);
 
                 ((Device8xx)tasks.Devices[mac]).transport_http = this.transport_http ? Device8xx.e_param_state.on : Device8xx.e_param_state.off;
 
