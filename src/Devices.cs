@@ -198,12 +198,12 @@ namespace PRIDALIN.JalviRel
 							// as its own key.
 							if ( d8.param_date_txt != "" )	message		+= ", " + d8.param_date_txt;
 							message		+= "&netdev_" + i + "=" + d8.net_dev;
-							message		+= "&version_kernel_full_" + i + "=" + d8.version_kernel_full.ToString();
+							message		+= "&version_kernel_full_" + i + "=" + d8.version_kernel_full;
 							message		+= "&version_kernel_" + i + "=" + d8.kernel_version_major.ToString() + "."
 																		+ d8.kernel_version_minor.ToString() + "."
 																		+ d8.kernel_version_build;
-							message		+= "&kernel_file_" + i + "=" + d8.kernel_file.ToString();
-							message		+= "&version_ramdisk_" + i + "=" + d8.version_ramdisk.ToString();
+							message		+= "&kernel_file_" + i + "=" + d8.kernel_file;
+							message		+= "&version_ramdisk_" + i + "=" + d8.version_ramdisk;
 
 							message		+= "&service_www_" + i + "=" + d8.service_www.ToString();
 							message		+= "&service_ssh_" + i + "=" + d8.service_ssh.ToString();

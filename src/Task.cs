@@ -1767,7 +1767,7 @@ namespace PRIDALIN.JalviRel
                     }
                     catch (Exception ex) { }
                     timeout_tmp += Environment.TickCount - time_start;
-                    Progress = (byte)Math.Round((double)timeout_tmp / (double)timeout * 100, 0);
+                    Progress = (byte)Math.Round((double)timeout_tmp / timeout * 100, 0);
                 }
                 ips.SocketsClose();
 
@@ -2288,7 +2288,7 @@ namespace PRIDALIN.JalviRel
                     bin.Write(DataBlock, 0, intDataLength);
                     bin.Flush();
                     iWritten += (UInt32)intDataLength;
-                    this.Progress = (byte)((float)iWritten * 100 / (float)iContentLength);
+                    this.Progress = (byte)((float)iWritten * 100 / iContentLength);
                 }
                 inner_status = e_process_status.Completed;
             }
@@ -2391,7 +2391,7 @@ namespace PRIDALIN.JalviRel
                             ReqStream.Write(DataBlock, 0, intDataLength);
                             ReqStream.Flush();
                             iWritten += (UInt32)intDataLength;
-                            this.Progress = (byte)((float)iWritten * 100 / (float)iContentLength);
+                            this.Progress = (byte)((float)iWritten * 100 / iContentLength);
                         }
                         ReqStream.Close();
                     }
@@ -2691,7 +2691,7 @@ namespace PRIDALIN.JalviRel
                         {
                             Thread.Sleep(500);
                             counter += 500;
-                            this.Progress = (byte)((float)counter / (float)net_restore_timeout * 100);
+                            this.Progress = (byte)((float)counter / net_restore_timeout * 100);
                         }
                     }
 
@@ -2864,7 +2864,7 @@ namespace PRIDALIN.JalviRel
                         {
                             Thread.Sleep(500);
                             counter += 500;
-                            this.Progress = (byte)((float)counter / (float)net_restore_timeout * 100);
+                            this.Progress = (byte)((float)counter / net_restore_timeout * 100);
                         }
                     }
 
@@ -3123,7 +3123,7 @@ namespace PRIDALIN.JalviRel
                             send_count++;
                         }
 
-                        this.Progress = (byte)Math.Round((double)timeout_tmp / (double)timeout * 100, 0);
+                        this.Progress = (byte)Math.Round((double)timeout_tmp / timeout * 100, 0);
                     }                        
                 }
                 ips.SocketsClose();
@@ -3212,7 +3212,7 @@ namespace PRIDALIN.JalviRel
                                 dev.ep_address_gate = responses[i].InterfaceInfos.Gate;
                                 if (!tasks.Devices.ContainsKey(dev.address_mac))
                                 {
-                                    tasks.Devices.Add(dev.address_mac, (Device)dev);
+                                    tasks.Devices.Add(dev.address_mac, dev);
                                 }
                             }
                             break;
@@ -3229,7 +3229,7 @@ namespace PRIDALIN.JalviRel
                                 dev.ep_address_gate = responses[i].InterfaceInfos.Gate;
                                 if (!tasks.Devices.ContainsKey(dev.address_mac))
                                 {
-                                    tasks.Devices.Add(dev.address_mac, (Device)dev);
+                                    tasks.Devices.Add(dev.address_mac, dev);
                                 }                                
                             }
                             break;
@@ -3246,7 +3246,7 @@ namespace PRIDALIN.JalviRel
                                 dev.ep_address_gate = responses[i].InterfaceInfos.Gate;
                                 if (!tasks.Devices.ContainsKey(dev.address_mac))
                                 {
-                                    tasks.Devices.Add(dev.address_mac, (Device)dev);
+                                    tasks.Devices.Add(dev.address_mac, dev);
                                 }
                             }
                             break;
@@ -3263,7 +3263,7 @@ namespace PRIDALIN.JalviRel
                                 dev.ep_address_gate = responses[i].InterfaceInfos.Gate;
                                 if (!tasks.Devices.ContainsKey(dev.address_mac))
                                 {
-                                    tasks.Devices.Add(dev.address_mac, (Device)dev);
+                                    tasks.Devices.Add(dev.address_mac, dev);
                                 }
                             }
                             break;
@@ -3549,9 +3549,9 @@ namespace PRIDALIN.JalviRel
                         if (mp["IFACE0_HWADDR"].value == str_mac_display && (!mp.ContainsKey("REQUEST_ID") || (mp.ContainsKey("REQUEST_ID") && mp["REQUEST_ID"].value == request_id.ToString())))
                         {
                             string key = "IFACE0_IP";
-                            if (!mp.ContainsKey(key) || !(mp[key].value == this.address_ip_0.ToString())) throw new ApplicationException(Texts[515].Value);
+                            if (!mp.ContainsKey(key) || !(mp[key].value == this.address_ip_0)) throw new ApplicationException(Texts[515].Value);
                             key = "IFACE0_MASK";
-                            if (!mp.ContainsKey(key) || !(mp[key].value == this.address_mask_0.ToString())) throw new ApplicationException(Texts[516].Value);
+                            if (!mp.ContainsKey(key) || !(mp[key].value == this.address_mask_0)) throw new ApplicationException(Texts[516].Value);
                             break;
                         }
                     }
@@ -3617,9 +3617,9 @@ namespace PRIDALIN.JalviRel
                             if (mp["IFACE" + ip_num.ToString() + "_HWADDR"].value == str_mac_display && (!mp.ContainsKey("REQUEST_ID") || (mp.ContainsKey("REQUEST_ID") && mp["REQUEST_ID"].value == request_id.ToString())))
                             {
                                 string key = "IFACE" + ip_num.ToString() + "_IP";
-                                if (!mp.ContainsKey(key) || !(mp[key].value == this.address_ip_1.ToString())) throw new ApplicationException(Texts[518].Value);
+                                if (!mp.ContainsKey(key) || !(mp[key].value == this.address_ip_1)) throw new ApplicationException(Texts[518].Value);
                                 key = "IFACE" + ip_num.ToString() + "_MASK";
-                                if (!mp.ContainsKey(key) || !(mp[key].value == this.address_mask_1.ToString())) throw new ApplicationException(Texts[519].Value);
+                                if (!mp.ContainsKey(key) || !(mp[key].value == this.address_mask_1)) throw new ApplicationException(Texts[519].Value);
                                 break;
                             }
                         }
@@ -3648,7 +3648,7 @@ namespace PRIDALIN.JalviRel
                         {
                             Thread.Sleep(500);
                             elapsed += 500;
-                            this.Progress = (byte)((float)elapsed / (float)counter * 100);
+                            this.Progress = (byte)((float)elapsed / counter * 100);
                         }
                     }
                 }
@@ -3792,9 +3792,9 @@ namespace PRIDALIN.JalviRel
                         if (mp["IFACE0_HWADDR"].value == str_mac_display && (!mp.ContainsKey("REQUEST_ID") || (mp.ContainsKey("REQUEST_ID") && mp["REQUEST_ID"].value == request_id.ToString())))
                         {
                             string key = "IFACE0_IP";
-                            if (!mp.ContainsKey(key) || !(mp[key].value == this.address_ip_1.ToString())) throw new ApplicationException(Texts[515].Value);
+                            if (!mp.ContainsKey(key) || !(mp[key].value == this.address_ip_1)) throw new ApplicationException(Texts[515].Value);
                             key = "IFACE0_MASK";
-                            if (!mp.ContainsKey(key) || !(mp[key].value == this.address_mask_1.ToString())) throw new ApplicationException(Texts[516].Value);
+                            if (!mp.ContainsKey(key) || !(mp[key].value == this.address_mask_1)) throw new ApplicationException(Texts[516].Value);
                             break;
                         }
                     }
