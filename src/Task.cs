@@ -188,16 +188,15 @@ namespace PRIDALIN.JalviRel
 
             public static void RemoveARPRecord(IPAddress IP)
             {
-                int exit_code = 0;
                 int tryes = 5;
                 string arps = "";
                 try
                 {
                     do
                     {
-                        exit_code = ExecuteARPCommand(ref arps, "-d " + IP.ToString(), 0);
+                        ExecuteARPCommand(ref arps, "-d " + IP.ToString(), 0);
                         Thread.Sleep(500);
-                        exit_code = ExecuteARPCommand(ref arps, "-a ", 0);
+                        ExecuteARPCommand(ref arps, "-a ", 0);
                         if (arps.Contains(IP.ToString())) tryes--; else break;
                     } while (tryes > 0);
                 }
@@ -220,8 +219,7 @@ namespace PRIDALIN.JalviRel
                 if (Timeout == 0) process.WaitForExit(); else process.WaitForExit(Timeout);
                 if (process.HasExited)
                 {
-                    string str = reading.Result;
-                    arps = str;
+                    arps = reading.Result;
                 }
                 else arps = "";
                 exit_code = process.ExitCode;
